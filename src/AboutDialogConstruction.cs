@@ -61,7 +61,6 @@ internal sealed partial class AboutDialog
         // Escape leaves the notes first and only closes from the main view.
         KeyDown += (_, e) => { if (e.KeyCode == Keys.Escape) { if (_showNotes) _ = ToggleNotesAsync(); else Close(); } };
         HandleCreated += (_, _) => WinTheme.ApplyTitleBar(this, _pal);
-        DpiChanged += (_, _) => DoLayoutNow();
         Shown += (_, _) => _close.Focus();
 
         InitStars();

@@ -2,8 +2,10 @@ namespace ZenviFen;
 
 internal sealed partial class AboutDialog
 {
-    /// <summary>Scale factor for the current monitor's DPI.</summary>
-    private float K => DeviceDpi / 96f;
+    /// <summary>Scale factor for the current monitor's DPI, read once from the form's Graphics.</summary>
+    private float K => _k > 0 ? _k : _k = DpiScale();
+    private float _k;
+    private float DpiScale() { using var g = CreateGraphics(); return g.DpiX / 96f; }
     /// <summary>
     /// Rounds to whole pixels: at 144 DPI, K = 1.5 and S(482) = 723.
     /// </summary>

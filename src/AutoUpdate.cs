@@ -162,7 +162,7 @@ static class AutoUpdate
     /// matches how this copy was installed.
     /// Returns null when there is nothing to report, or a status line.
     /// </summary>
-    public static async Task<string?> CheckAsync(Settings s, IWin32Window owner, bool interactive)
+    public static async Task<string?> CheckAsync(Settings s, IWin32Window owner, bool interactive = false)
     {
         var state = Json.Load<State>(StatePath);
 
@@ -266,8 +266,8 @@ static class AutoUpdate
                 http.DefaultRequestHeaders.UserAgent.ParseAdd("ZenviFen/" + Version);
                 // Ten minutes covers the whole download; the stream is copied without buffering
                 // the installer in memory.
-                await using var src = await http.GetStreamAsync(m.Url);
-                await using var dst = File.Create(tmp);
+                using var src = await http.GetStreamAsync(m.Url);
+                using var dst = File.Create(tmp);
                 await src.CopyToAsync(dst);
             }
         }

@@ -103,6 +103,12 @@ internal static class Icons {
                 }
                 g.DrawLines(pen, new[] { new PointF(8.8f, 12), new PointF(11.2f, 14.4f), new PointF(15.4f, 9.6f) });
                 break;
+            case Glyph.Warn:
+                // Warning triangle with an exclamation mark.
+                g.DrawPolygon(pen, new[] { new PointF(12, 4), new PointF(20.5f, 19.5f), new PointF(3.5f, 19.5f) });
+                g.DrawLine(pen, 12, 9.5f, 12, 13.5f);
+                g.FillEllipse(brush, 10.9f, 15.4f, 2.2f, 2.2f);
+                break;
         }
         g.Restore(st);
     }

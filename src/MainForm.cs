@@ -347,7 +347,7 @@ public class MainForm : Form, IThemed
             foreach (var u in prev.Tabs) await NewTab(u);
             // The saved Active index is checked against the tab count. If it is -1, no tab was
             // active and the last one opened stays selected.
-            if (prev.Active < _tabs.Count) Select(_tabs[prev.Active]);
+            if (prev.Active >= 0 && prev.Active < _tabs.Count) Select(_tabs[prev.Active]);
         }
         else await NewTab(_set.Startup == Startup.Home ? Home : NewTabUrl);
         // This is a safety net so the window never ends up with no tabs (for example, an empty
@@ -528,7 +528,9 @@ public class MainForm : Form, IThemed
             // Redirects keep the block list and tracking count from the navigation that started
             // them.
             if (e.IsRedirected) return;
-            tab.Stripped = 0;
+            // The navigation RewriteNavigation posted keeps the count it made.
+            if (e.Uri != tab.Rewritten) tab.Stripped = 0;
+            tab.Rewritten = null;
             // With the shield inactive, the block list is only reset, and no document check or
             // privacy headers are applied.
             if (!ShieldActive(e.Uri)) { tab.Blocked.Clear(); if (tab == _cur) UpdateShield(); return; }
@@ -712,7 +714,7 @@ public class MainForm : Form, IThemed
         if (!IsPrivate)
             m.Items.Add("Check for updates", null, async (_, _) =>
             {
-                var none = await AutoUpdate.CheckAsync(_set, this, manual: true);
+                var none = await AutoUpdate.CheckAsync(_set, this, interactive: true);
                 // A non-null result is a message to show, for example that no update is available.
                 if (none != null) MessageBox.Show(this, none, "Updates");
             });
@@ -731,7 +733,7 @@ public class MainForm : Form, IThemed
             IsPrivate = IsPrivate,
             Rules = Shield.Engine?.RuleCount ?? 0,
             LastCheckUtc = AutoUpdate.LastCheck,
-            CheckForUpdates = IsPrivate ? null : (owner => AutoUpdate.CheckAsync(_set, owner, manual: true)),
+            CheckForUpdates = IsPrivate ? null : (owner => AutoUpdate.CheckAsync(_set, owner, interactive: true)),
             WhatsNew = IsPrivate ? null : () => AutoUpdate.WhatsNewAsync(_set)
         };
         // If the environment or version string is missing, the label would be "Chromium " with a
@@ -1240,7 +1242,7 @@ public class MainForm : Form, IThemed
                     return true;
                 }
             case "checkUpdate":
-                return await AutoUpdate.CheckAsync(_set, this, manual: true);
+                return await AutoUpdate.CheckAsync(_set, this, interactive: true);
             case "history":
                 return _history.Search(S(m, "q"));
             case "historyDelete":
@@ -1391,7 +1393,7 @@ public class MainForm : Form, IThemed
     /// UpgradedFrom and UpgradeHops track the HTTPS upgrade redirect chain. Stripped counts the
     /// tracking parameters removed since the last top-level navigation.
     /// </summary>
-    class Tab { public Microsoft.Web.WebView2.WinForms.WebView2 View; public TabButton Btn; public string Pending; public List<string> Blocked = new(); public string Title = "New Tab"; public string UpgradedFrom; public int UpgradeHops; public int Stripped; }
+    class Tab { public Microsoft.Web.WebView2.WinForms.WebView2 View; public TabButton Btn; public string Pending; public List<string> Blocked = new(); public string Title = "New Tab"; public string UpgradedFrom; public int UpgradeHops; public int Stripped; public string Rewritten; }
 
     class DarkColors : ProfessionalColorTable
     {
@@ -1399,6 +1401,8 @@ public class MainForm : Form, IThemed
         public DarkColors(Palette p) => it = p;
         public override Color ToolStripDropDownBackground => it.Bar;
         public override Color MenuItemSelected => it.Hover;
+        public override Color MenuItemSelectedGradientBegin => it.Hover;
+        public override Color MenuItemSelectedGradientEnd => it.Hover;
         public override Color MenuItemBorder => it.Hover;
         public override Color MenuBorder => it.Border;
         public override Color SeparatorDark => it.Border;
@@ -1471,6 +1475,7 @@ public class MainForm : Form, IThemed
         if (target == url) return false;
         e.Cancel = true;
         var wv = t.View.CoreWebView2;
+        t.Rewritten = target;
         // The current navigation is cancelled and the rewritten URL is navigated to later. That
         // navigation passes through this method again, and by then the result is unchanged.
         BeginInvoke(new Action(() => { try { wv.Navigate(target); } catch { } }));
@@ -1576,6 +1581,9 @@ public class MainForm : Form, IThemed
         {
             var state = _perm.Get(src, kind);
             var top = new ToolStripMenuItem($"{kind}: {state}") { ForeColor = Fg };
+            top.DropDown.BackColor = Bar;
+            ((ToolStripDropDownMenu)top.DropDown).ShowImageMargin = false;
+            top.DropDown.Renderer = new ToolStripProfessionalRenderer(new DarkColors(_pal));
             foreach (var st in new[] { PermState.Ask, PermState.Allow, PermState.Deny })
             {
                 var li = new ToolStripMenuItem((st == state ? "● " : "   ") + st) { ForeColor = Fg };
