@@ -1,0 +1,148 @@
+using System.Collections;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
+using Microsoft.Web.WebView2.Core;
+using Xunit;
+
+namespace ZenviFen.Tests;
+
+[CollectionDefinition("ui", DisableParallelization = true)]
+public class UiCollection { }
+
+/// <summary>
+/// Runs window tests on one UI thread, each with an empty data folder (Shield.DataDir follows
+/// XDG_DATA_HOME under Mono, set here before anything reads it), and drives them by pumping messages.
+/// </summary>
+static class Ui
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "zf-tests-" + Process.GetCurrentProcess().Id);
+    static readonly BlockingCollection<Action> Queue = new();
+
+    [ModuleInitializer]
+    internal static void Init() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
+
+    static Ui()
+    {
+        var t = new Thread(() => { foreach (var a in Queue.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+        t.SetApartmentState(ApartmentState.STA);
+        t.Start();
+    }
+
+    /// <summary>Runs body on the UI thread with a fresh data folder; every window left open is closed after it.</summary>
+    public static void Run(Action body)
+    {
+        Exception err = null;
+        using var done = new ManualResetEventSlim();
+        Queue.Add(() =>
+        {
+            try
+            {
+                if (Directory.Exists(Shield.DataDir)) Directory.Delete(Shield.DataDir, true);
+                Directory.CreateDirectory(Shield.DataDir);
+                body();
+            }
+            catch (Exception e) { err = e; }
+            finally
+            {
+                foreach (var f in Application.OpenForms.Cast<Form>().ToList()) { try { f.Close(); f.Dispose(); } catch { } }
+                Pump(200);
+                done.Set();
+            }
+        });
+        done.Wait();
+        if (err != null) ExceptionDispatchInfo.Capture(err).Throw();
+    }
+
+    public static void Pump(int ms) { var sw = Stopwatch.StartNew(); while (sw.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(2); } }
+
+    /// <summary>Pumps messages until cond holds; fails after ms.</summary>
+    public static void Until(Func<bool> cond, string what = "condition", int ms = 10000)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!cond())
+        {
+            if (sw.ElapsedMilliseconds > ms) throw new TimeoutException("Timed out waiting for " + what);
+            Application.DoEvents();
+            Thread.Sleep(2);
+        }
+    }
+
+    /// <summary>Opens a window as Program does and waits for its first tab to finish loading.</summary>
+    public static MainForm Open(string start = null, bool isPrivate = false)
+    {
+        var f = new MainForm(start, isPrivate);
+        f.Show();
+        Until(() => Tabs(f).Count > 0 && Core(f) is { } c && !Loading(c), "the first tab");
+        return f;
+    }
+
+    public static T Get<T>(object o, string name)
+    {
+        var t = o.GetType();
+        const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+        for (; t != null; t = t.BaseType)
+        {
+            if (t.GetField(name, all) is { } fi) return (T)fi.GetValue(o);
+            if (t.GetProperty(name, all) is { } pi) return (T)pi.GetValue(o);
+        }
+        throw new MissingMemberException(o.GetType().Name, name);
+    }
+
+    public static T Call<T>(object o, string method, params object[] args)
+    {
+        var r = o.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance)!.Invoke(o, args);
+        if (r is Task task) { Until(() => task.IsCompleted, method); task.GetAwaiter().GetResult(); r = task.GetType().GetProperty("Result")?.GetValue(task); }
+        return (T)r;
+    }
+
+    public static IList Tabs(MainForm f) => Get<IList>(f, "_tabs");
+    public static object Cur(MainForm f) => Get<object>(f, "_cur");
+    public static Microsoft.Web.WebView2.WinForms.WebView2 View(object tab) => Get<Microsoft.Web.WebView2.WinForms.WebView2>(tab, "View");
+    public static CoreWebView2 Core(MainForm f) => Cur(f) is { } t ? View(t).CoreWebView2 : null;
+    public static bool Loading(CoreWebView2 c) => Get<bool>(c, "IsLoading");
+
+    /// <summary>Navigates the current tab as the address bar does and waits for the load to end.</summary>
+    public static CoreWebView2 Go(MainForm f, string text)
+    {
+        var a = Get<TextBox>(f, "_address");
+        a.Text = text;
+        Call<object>(f, "Navigate", text);
+        Pump(20);
+        Until(() => !Loading(Core(f)), "the page " + text);
+        return Core(f);
+    }
+
+    /// <summary>Every control of type T under root.</summary>
+    public static IEnumerable<T> All<T>(Control root) where T : Control
+    {
+        foreach (Control c in root.Controls)
+        {
+            if (c is T t) yield return t;
+            foreach (var k in All<T>(c)) yield return k;
+        }
+    }
+
+    /// <summary>
+    /// Arms a one-shot answer for the next modal dialog (MessageBox, prompt, picker): once a form
+    /// other than a browser window is open, act runs on it.
+    /// </summary>
+    public static void Answer(Action<Form> act)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 50 };
+        timer.Tick += (_, _) =>
+        {
+            var dlg = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x is not MainForm && x.Visible && x.Modal);
+            if (dlg == null) return;
+            timer.Stop(); timer.Dispose();
+            act(dlg);
+        };
+        timer.Start();
+    }
+
+    /// <summary>Answers the next modal dialog by clicking its button with this text.</summary>
+    public static void Click(string button) =>
+        Answer(d => All<Button>(d).First(b => b.Text.Replace("&", "") == button).PerformClick());
+}
