@@ -1,6 +1,9 @@
 using System.Collections;
 using System.Collections.Concurrent;
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
@@ -68,6 +71,15 @@ static class Ui
             Application.DoEvents();
             Thread.Sleep(2);
         }
+    }
+
+    /// <summary>Writes settings.json as the Settings page would; loopback sites are plain http, so tests that load
+    /// one turn HTTPS-Only off.</summary>
+    public static void Setup(Action<Galrodor.Core.Settings> change)
+    {
+        var s = new Galrodor.Core.Settings();
+        change(s);
+        Galrodor.Core.Json.Save(Path.Combine(Shield.DataDir, "settings.json"), s);
     }
 
     /// <summary>Opens a window as Program does and waits for its first tab to finish loading.</summary>
@@ -145,4 +157,50 @@ static class Ui
     /// <summary>Answers the next modal dialog by clicking its button with this text.</summary>
     public static void Click(string button) =>
         Answer(d => All<Button>(d).First(b => b.Text.Replace("&", "") == button).PerformClick());
+}
+
+/// <summary>A loopback web site for window tests: serves the pages it is given and records each request's headers.</summary>
+sealed class Site : IDisposable
+{
+    readonly HttpListener _l = new();
+    public readonly string Url;
+    public readonly Dictionary<string, string> Pages = new();
+    public readonly List<(string Path, System.Collections.Specialized.NameValueCollection Headers)> Requests = new();
+    /// <summary>Set-Cookie header sent with every answer, when set.</summary>
+    public string Cookie;
+
+    public Site()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+        Url = $"http://127.0.0.1:{port}/";
+        _l.Prefixes.Add(Url);
+        _l.Start();
+        Task.Run(async () =>
+        {
+            while (_l.IsListening)
+            {
+                HttpListenerContext c;
+                try { c = await _l.GetContextAsync(); } catch { return; }
+                var path = c.Request.Url.AbsolutePath;
+                lock (Requests) Requests.Add((path, c.Request.Headers));
+                bool found = Pages.TryGetValue(path, out var html);
+                var body = Encoding.UTF8.GetBytes(found ? html : "<title>Not found</title>");
+                c.Response.StatusCode = found ? 200 : 404;
+                c.Response.ContentType = "text/html; charset=utf-8";
+                if (Cookie != null) c.Response.Headers.Add("Set-Cookie", Cookie);
+                c.Response.OutputStream.Write(body, 0, body.Length);
+                c.Response.Close();
+            }
+        });
+    }
+
+    /// <summary>Adds a page titled title at path and returns its address.</summary>
+    public string Page(string path, string title, string body = "")
+    {
+        Pages[path] = $"<html><head><title>{title}</title></head><body>{body}</body></html>";
+        return Url.TrimEnd('/') + path;
+    }
+
+    public void Dispose() { try { _l.Stop(); _l.Close(); } catch { } }
 }
