@@ -44,7 +44,9 @@ static class Ui
             try
             {
                 if (Directory.Exists(Shield.DataDir)) Directory.Delete(Shield.DataDir, true);
-                Directory.CreateDirectory(Shield.DataDir);
+                // A fresh list stamp keeps the shield's start-up refresh off the network.
+                Directory.CreateDirectory(Path.Combine(Shield.DataDir, "lists"));
+                File.WriteAllText(Path.Combine(Shield.DataDir, "lists", ".updated"), "");
                 body();
             }
             catch (Exception e) { err = e; }
@@ -154,12 +156,16 @@ static class Ui
         timer.Start();
     }
 
+    /// <summary>The context menu shown last and still open (ShowMenu, ShowShield), found among Mono's tool strips.</summary>
+    public static ContextMenuStrip Menu() => ((List<WeakReference>)typeof(ToolStripManager).GetField("toolstrips", BindingFlags.NonPublic | BindingFlags.Static)!
+        .GetValue(null)).Select(w => w.Target).OfType<ContextMenuStrip>().Last(m => m.Visible);
+
     /// <summary>Answers the next modal dialog by clicking its button with this text.</summary>
     public static void Click(string button) =>
         Answer(d => All<Button>(d).First(b => b.Text.Replace("&", "") == button).PerformClick());
 }
 
-/// <summary>A loopback web site for window tests: serves the pages it is given and records each request's headers.</summary>
+/// <summary>A loopback web site for window tests (also as localhost, a second host): serves the pages it is given and records each request's headers.</summary>
 sealed class Site : IDisposable
 {
     readonly HttpListener _l = new();
@@ -175,6 +181,7 @@ sealed class Site : IDisposable
         int port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
         Url = $"http://127.0.0.1:{port}/";
         _l.Prefixes.Add(Url);
+        _l.Prefixes.Add($"http://localhost:{port}/");
         _l.Start();
         Task.Run(async () =>
         {
