@@ -57,7 +57,7 @@ static class Ui
                 done.Set();
             }
         });
-        done.Wait();
+        if (!done.Wait(TimeSpan.FromSeconds(90))) throw new TimeoutException("The window test did not finish (an unanswered dialog?)");
         if (err != null) ExceptionDispatchInfo.Capture(err).Throw();
     }
 
