@@ -1391,7 +1391,8 @@ public class MainForm : Form, IThemed
 
     /// <summary>
     /// UpgradedFrom and UpgradeHops track the HTTPS upgrade redirect chain. Stripped counts the
-    /// tracking parameters removed since the last top-level navigation.
+    /// tracking parameters removed since the last top-level navigation; Rewritten is the address
+    /// RewriteNavigation posted in its place.
     /// </summary>
     class Tab { public Microsoft.Web.WebView2.WinForms.WebView2 View; public TabButton Btn; public string Pending; public List<string> Blocked = new(); public string Title = "New Tab"; public string UpgradedFrom; public int UpgradeHops; public int Stripped; public string Rewritten; }
 
