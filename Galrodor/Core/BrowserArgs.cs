@@ -46,7 +46,6 @@ public static class BrowserArgs
         if (root["dns_over_https"] is not JsonObject doh) root["dns_over_https"] = doh = new JsonObject();
         doh["mode"] = template.Length == 0 ? "off" : s.DnsOverHttpsStrict ? "secure" : "automatic";
         doh["templates"] = template;
-        Directory.CreateDirectory(dir);
-        File.WriteAllText(path, root.ToJsonString());
+        Json.Save(path, root);
     }
 }
