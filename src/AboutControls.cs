@@ -40,8 +40,8 @@ internal class AboutButton : Control {
                 using var b = new SolidBrush(!Enabled ? _p.Pill : _hover ? Color.FromArgb(220, _p.Accent) : _p.Accent);
                 g.FillPath(b, path);
             } else {
-                if (_hover && Enabled) { using var b = new SolidBrush(_p.Hover); g.FillPath(b, path); }
-                using var pen = new Pen(Enabled ? _p.Border : Color.FromArgb(90, _p.Muted));
+                if (_hover) { using var b = new SolidBrush(_p.Hover); g.FillPath(b, path); }
+                using var pen = new Pen(_p.Border);
                 g.DrawPath(pen, path);
             }
         }
@@ -69,7 +69,7 @@ internal class AboutLink : Control {
     protected override void OnMouseEnter(EventArgs e) { _hover = true; Invalidate(); base.OnMouseEnter(e); }
     protected override void OnMouseLeave(EventArgs e) { _hover = false; Invalidate(); base.OnMouseLeave(e); }
     protected override void OnPaint(PaintEventArgs e) {
-        using var f = _hover && Enabled ? new Font(Font, Font.Style | FontStyle.Underline) : null;
-        TextRenderer.DrawText(e.Graphics, Text, f ?? Font, ClientRectangle, Enabled ? _p.Accent : _p.Muted, TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix);
+        using var f = _hover ? new Font(Font, Font.Style | FontStyle.Underline) : null;
+        TextRenderer.DrawText(e.Graphics, Text, f ?? Font, ClientRectangle, _p.Accent, TextFormatFlags.VerticalCenter | TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix);
     }
 }

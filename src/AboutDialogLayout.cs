@@ -24,7 +24,7 @@ internal sealed partial class AboutDialog
         _close.Bounds = new Rectangle(S(444), S(500), S(104), S(40));
         _notes.Font = new Font(Theme.UiFont, 13.5f * K, FontStyle.Regular, GraphicsUnit.Pixel);
         _notes.Bounds = new Rectangle(S(44), S(258), S(492), S(196));
-        // Size and DPI changed, so the cached content layer must be rebuilt.
+        // Laid out once, when the dialog is built, so the cached content layer is drawn at this size.
         Redraw();
     }
 

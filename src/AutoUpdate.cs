@@ -335,7 +335,8 @@ static class AutoUpdate
     {
         void Log(string line)
         {
-            try { File.AppendAllText(Path.Combine(Shield.DataDir, "update.log"),
+            // The data folder may not exist yet on a machine where the browser never ran.
+            try { Directory.CreateDirectory(Shield.DataDir); File.AppendAllText(Path.Combine(Shield.DataDir, "update.log"),
                 $"{DateTime.Now:yyyy-MM-dd HH:mm:ss} {line}{Environment.NewLine}"); }
             catch { }
         }

@@ -71,6 +71,8 @@ internal class TabButton : Control {
         Margin = new Padding(0, 0, 4, 0);
         Cursor = Cursors.Hand;
         SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.UserPaint | ControlStyles.ResizeRedraw, true);
+        // A tab takes no keyboard focus, so closing it never leaves the window without a focused control.
+        SetStyle(ControlStyles.Selectable, false);
         Font = new Font(Theme.UiFont, 9f);
         Text = "New Tab";
     }

@@ -814,13 +814,14 @@ public class MainForm : Form, IThemed
         // Tabs closed while the window itself closes are not pushed, so a reopen stack is not
         // built during shutdown.
         if (!_closing) _closed.Push(t.View.CoreWebView2?.Source ?? t.Pending);
+        // Closing the last tab closes the window while the tab still stands, so the window's close
+        // still finds its engine (for example, to clear cookies on exit or wipe a private window).
+        if (_tabs.Count == 1) { Close(); return; }
         int i = _tabs.IndexOf(t);
         _tabs.Remove(t);
         _tabStrip.Controls.Remove(t.Btn);
         _content.Controls.Remove(t.View);
         t.View.Dispose();
-        // Closing the last tab closes the window.
-        if (_tabs.Count == 0) { Close(); return; }
         // The tab at the same index is selected next, or the new last tab when the rightmost one
         // was closed. For example, closing index 2 of 3 selects index 1.
         Select(_tabs[Math.Min(i, _tabs.Count - 1)]);
@@ -869,7 +870,7 @@ public class MainForm : Form, IThemed
         _bookmarkBar.Controls.Clear();
         foreach (var node in _bm.Bar.Children)
         {
-            var b = new Button { Text = (node.IsFolder ? "▾ " : "★ ") + Short(node.Title), AutoSize = true, Height = 24,
+            var b = new Button { Text = (node.IsFolder ? "▾ " : "★ ") + Short(node.Title), AutoSize = true, Height = 24, UseMnemonic = false,
                 FlatStyle = FlatStyle.Flat, ForeColor = Theme.Muted, BackColor = Bar, Font = new Font(Theme.UiFont, 8.75f),
                 Cursor = Cursors.Hand, Margin = new Padding(0, 0, 4, 0) };
             b.FlatAppearance.BorderSize = 0; b.FlatAppearance.MouseOverBackColor = Theme.Hover; b.FlatAppearance.MouseDownBackColor = Theme.Pressed;
@@ -930,7 +931,7 @@ public class MainForm : Form, IThemed
             var node = child;
             if (node.IsFolder)
             {
-                var sub = new ToolStripMenuItem("▸ " + Short(node.Title)) { ForeColor = Fg };
+                var sub = new ToolStripMenuItem("▸ " + Short(node.Title).Replace("&", "&&")) { ForeColor = Fg };
                 sub.DropDown.BackColor = Bar;
                 ((ToolStripDropDownMenu)sub.DropDown).ShowImageMargin = false;
                 sub.DropDown.Renderer = new ToolStripProfessionalRenderer(new DarkColors(_pal));
@@ -939,7 +940,7 @@ public class MainForm : Form, IThemed
             }
             else
             {
-                var it = new ToolStripMenuItem(Short(node.Title)) { ForeColor = Fg, ToolTipText = node.Url };
+                var it = new ToolStripMenuItem(Short(node.Title).Replace("&", "&&")) { ForeColor = Fg, ToolTipText = node.Url };
                 it.Click += (_, _) => Navigate(node.Url);
                 items.Add(it);
             }

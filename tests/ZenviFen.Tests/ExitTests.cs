@@ -17,8 +17,8 @@ public class ExitTests
             var cm = Ui.Go(f, a.Replace("127.0.0.1", "localhost")).CookieManager;
             string Domains() => string.Join(",", cm.GetCookiesAsync(null).Result.Select(c => c.Domain).Distinct().OrderBy(d => d));
             Assert.Equal("127.0.0.1,localhost", Domains());
-            f.Close();
-            Ui.Until(() => f.IsDisposed, "the close");
+            Ui.Call<object>(f, "OnKeys", f, new KeyEventArgs(Keys.Control | Keys.W));
+            Ui.Until(() => f.IsDisposed, "the close by the last tab");
             Assert.Equal(keep, Domains());
         }
     });
