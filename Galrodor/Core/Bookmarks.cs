@@ -103,7 +103,7 @@ public sealed class BookmarkStore
     }
 
     public BookmarkNode? FindUrl(string url) =>
-        url == null ? null : AllNodes().FirstOrDefault(n => n.Url == url);
+        AllNodes().FirstOrDefault(n => n.Url == url);
 
     public bool Contains(string url) => FindUrl(url) != null;
 

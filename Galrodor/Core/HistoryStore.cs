@@ -24,8 +24,8 @@ public sealed class HistoryStore
 
     public void Add(string url, string title)
     {
-        if (url == null || !(url.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
-                             || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))) return;
+        if (!(url.StartsWith("http://", StringComparison.OrdinalIgnoreCase)
+              || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))) return;
         // Each visit gets its own time (a tick later than the last at least), so Delete hits one visit.
         var now = DateTime.UtcNow;
         if (_items.Count > 0 && now <= _items[^1].Time) now = _items[^1].Time.AddTicks(1);

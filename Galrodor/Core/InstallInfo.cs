@@ -45,7 +45,7 @@ public static class InstallInfo
     /// <summary>.msi for Msi, .exe for Setup, never for Portable.</summary>
     public static bool PackageMatches(string url, InstallKind kind)
     {
-        if (url == null || kind == InstallKind.Portable) return false;
+        if (kind == InstallKind.Portable) return false;
         var path = Uri.TryCreate(url, UriKind.Absolute, out var u) ? u.AbsolutePath : url;
         return path.EndsWith(kind == InstallKind.Msi ? ".msi" : ".exe", StringComparison.OrdinalIgnoreCase);
     }

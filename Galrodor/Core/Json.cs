@@ -21,14 +21,11 @@ public static class Json
         catch { return new T(); }
     }
 
-    /// <summary>Writes a temp file beside the target, then moves it over, so a reader never sees half a file.</summary>
+    /// <summary>Writes the file in place, creating its folder first when it is missing.</summary>
     public static void Save<T>(string path, T value)
     {
         var dir = Path.GetDirectoryName(Path.GetFullPath(path));
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-        var tmp = path + ".tmp";
-        File.WriteAllText(tmp, JsonSerializer.Serialize(value, Opts));
-        if (File.Exists(path)) File.Replace(tmp, path, null);
-        else File.Move(tmp, path);
+        File.WriteAllText(path, JsonSerializer.Serialize(value, Opts));
     }
 }

@@ -16,7 +16,7 @@ public sealed class PrivateSession
 
     public void WindowClosed()
     {
-        if (Windows > 0 && --Windows == 0) History = new HistoryStore(null);
+        if (--Windows == 0) History = new HistoryStore(null);
     }
 }
 

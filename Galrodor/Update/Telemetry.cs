@@ -24,10 +24,10 @@ public sealed class TelemetryState
         if (!on) Counts.Clear();
     }
 
-    /// <summary>Nothing is counted without consent.</summary>
+    /// <summary>Adds one to the count for kind. Consent is checked by the callers, not here.</summary>
     public void Count(string kind)
     {
-        if (Consent) Counts[kind] = Counts.GetValueOrDefault(kind) + 1;
+        Counts[kind] = Counts.GetValueOrDefault(kind) + 1;
     }
 }
 
