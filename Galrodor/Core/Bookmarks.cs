@@ -73,8 +73,11 @@ public sealed class BookmarkStore
     BookmarkNode? Find(string id) => Everything().FirstOrDefault(x => x.Node.Id == id).Node;
 
     /// <summary>Adds node to the folder parentId (the bar when there is no such folder).</summary>
-    public void Add(string parentId, BookmarkNode node) =>
-        (Find(parentId) is { IsFolder: true } p ? p : Bar).Children.Add(node);
+    public void Add(string parentId, BookmarkNode node)
+    {
+        var folder = Find(parentId) is { IsFolder: true } p ? p : Bar;
+        folder.Children.Add(node);
+    }
 
     /// <summary>Sets the title, and the address of a link when url is given.</summary>
     public void Rename(string id, string title, string? url = null)
@@ -149,13 +152,19 @@ public sealed class BookmarkStore
     /// <summary>A Netscape bookmark file (what browsers export) as one folder named title.</summary>
     public static BookmarkNode ParseHtml(string html, string title)
     {
+        // Exported files are loose HTML (unclosed <DT> and <p>, for example), so only headings,
+        // links and <DL> lists are read, and the lists' nesting gives the folders.
         var root = BookmarkNode.Folder(title);
         var stack = new Stack<BookmarkNode>();
         BookmarkNode cur = root, pending = null;
         foreach (Match m in HtmlToken.Matches(html))
         {
             if (m.Groups["folder"].Success)
-                cur.Children.Add(pending = BookmarkNode.Folder(WebUtility.HtmlDecode(m.Groups["folder"].Value.Trim())));
+            {
+                // The folder's links come in the <DL> after its heading.
+                pending = BookmarkNode.Folder(WebUtility.HtmlDecode(m.Groups["folder"].Value.Trim()));
+                cur.Children.Add(pending);
+            }
             else if (m.Groups["href"].Success)
             {
                 cur.Children.Add(BookmarkNode.Link(WebUtility.HtmlDecode(m.Groups["title"].Value.Trim()),
@@ -163,6 +172,7 @@ public sealed class BookmarkStore
                 pending = null;
             }
             else if (m.Groups["open"].Success && pending != null) { stack.Push(cur); cur = pending; pending = null; }
+            // A stray </DL> never climbs above the root.
             else if (m.Groups["close"].Success && stack.Count > 0) cur = stack.Pop();
         }
         return root;

@@ -5,7 +5,7 @@ namespace Galrodor.Core;
 /// <summary>DNS-over-HTTPS resolvers offered in Settings.</summary>
 public static class Doh
 {
-    /// <summary>Choice → DoH template ("" for off, and for custom, whose address is stored apart).</summary>
+    /// <summary>The DoH template of each choice: "" for off, and for custom, whose address is stored apart.</summary>
     public static readonly Dictionary<string, string> Providers = new()
     {
         ["off"] = "",

@@ -10,7 +10,7 @@ public sealed class Settings
 {
     public const string DefaultUpdateUrl = "https://updates.vendor.example/browser/manifest.json";
 
-    /// <summary>Engine name → search address prefix; the escaped query is appended.</summary>
+    /// <summary>The search address prefix of each engine, by name; the escaped query is appended to it.</summary>
     public static readonly Dictionary<string, string> Engines = new()
     {
         ["DuckDuckGo"] = "https://duckduckgo.com/?q=",
@@ -57,7 +57,8 @@ public sealed class Settings
     internal static string? AsAddress(string t) =>
         HostLike.IsMatch(t) ? "https://" + t : HasScheme.IsMatch(t) ? t : null;
 
-    /// <summary>Typed text → address: kept with a scheme, https:// for a host, else a search.</summary>
+    /// <summary>Turns typed text into an address: text with a scheme is kept, a host gets https://
+    /// in front, and anything else becomes a search.</summary>
     public string Fix(string text)
     {
         var t = (text ?? "").Trim();

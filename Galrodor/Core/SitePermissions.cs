@@ -20,7 +20,7 @@ public sealed class SitePermissions
         All = path == null ? new() : Json.Load<Dictionary<string, Dictionary<string, PermState>>>(path);
     }
 
-    /// <summary>Site → kind → stored choice (never Ask).</summary>
+    /// <summary>The stored choices, by site and then by permission kind; Ask is never stored.</summary>
     public Dictionary<string, Dictionary<string, PermState>> All { get; }
 
     /// <summary>Kinds answered Deny when the site has no stored choice.</summary>

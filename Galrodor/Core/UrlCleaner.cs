@@ -20,12 +20,14 @@ public static class UrlCleaner
     /// null when there were none.</summary>
     public static string? Strip(string url)
     {
-        int q = url?.IndexOf('?') ?? -1, h = url?.IndexOf('#') ?? -1;
-        if (q < 0 || (h >= 0 && h < q)) return null;
-        if (h < 0) h = url.Length;
-        var pairs = url.Substring(q + 1, h - q - 1).Split('&');
+        int question = url?.IndexOf('?') ?? -1, hash = url?.IndexOf('#') ?? -1;
+        // A ? after the # belongs to the fragment, for example #/search?q=x, which the page reads itself.
+        if (question < 0 || (hash >= 0 && hash < question)) return null;
+        if (hash < 0) hash = url.Length;
+        var pairs = url.Substring(question + 1, hash - question - 1).Split('&');
+        // The kept pairs go back as written, so only the trackers change.
         var keep = pairs.Where(p => !Tracking(p)).ToList();
         if (keep.Count == pairs.Length) return null;
-        return url.Substring(0, q) + (keep.Count > 0 ? "?" + string.Join("&", keep) : "") + url.Substring(h);
+        return url.Substring(0, question) + (keep.Count > 0 ? "?" + string.Join("&", keep) : "") + url.Substring(hash);
     }
 }

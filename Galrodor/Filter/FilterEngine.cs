@@ -39,7 +39,7 @@ public sealed class FilterEngine
     {
         // The piece with the emptiest bucket, from the literal runs between * and ^.
         List<Rule>? best = null; long key = 0;
-        foreach (var run in r.Pat.ToLowerInvariant().Split('*', '^'))
+        foreach (var run in r.Pattern.ToLowerInvariant().Split('*', '^'))
             for (int i = 0; i + 4 <= run.Length; i++)
             {
                 long k = Key(run, i);
@@ -53,10 +53,15 @@ public sealed class FilterEngine
     void AddHiding(Rule r)
     {
         _cosmetic.Add(r);
-        var inc = r.Domains?.Where(d => !d.Not).ToList();
+        var included = r.Domains?.Where(d => !d.Not).ToList();
         if (r.Exception) _hideExc.Add(r);
-        else if (inc == null || inc.Count == 0) _hideAny.Add(r);
-        else foreach (var (d, _) in inc) (_hideBy.TryGetValue(d, out var l) ? l : _hideBy[d] = new()).Add(r);
+        else if (included == null || included.Count == 0) _hideAny.Add(r);
+        else
+            foreach (var (domain, _) in included)
+            {
+                if (!_hideBy.TryGetValue(domain, out var list)) _hideBy[domain] = list = new();
+                list.Add(r);
+            }
     }
 
     static long Key(string s, int i) => (long)s[i] << 48 | (long)s[i + 1] << 32 | (long)s[i + 2] << 16 | s[i + 3];
@@ -68,12 +73,18 @@ public sealed class FilterEngine
     public FilterResult Check(string url, string? pageUrl, ResType type)
     {
         var lower = url.ToLowerInvariant();
-        var (hs, he) = HostSpan(lower);
-        string host = lower[hs..he];
+        var (hostStart, hostEnd) = HostSpan(lower);
+        string host = lower[hostStart..hostEnd];
         string? page = null;
-        if (pageUrl != null) { var pl = pageUrl.ToLowerInvariant(); var (ps, pe) = HostSpan(pl); page = pl[ps..pe]; }
+        if (pageUrl != null)
+        {
+            var pageLower = pageUrl.ToLowerInvariant();
+            var (pageStart, pageEnd) = HostSpan(pageLower);
+            page = pageLower[pageStart..pageEnd];
+        }
         bool third = page != null && Site(host) != Site(page);
         Rule? block = null;
+        // A piece found twice in the url, for example "http" in a redirect, runs its rules once.
         var seen = new HashSet<long>();
         IEnumerable<Rule> Candidates()
         {
@@ -84,7 +95,8 @@ public sealed class FilterEngine
         }
         foreach (var r in Candidates())
         {
-            if (!r.Matches(url, lower, hs, he, third, page, type)) continue;
+            if (!r.Matches(url, lower, hostStart, hostEnd, third, page, type)) continue;
+            // An exception decides at once; a blocking rule stands only if no exception follows.
             if (r.Exception) return new(false, r);
             block ??= r;
         }

@@ -10,9 +10,9 @@ public sealed class Rule
     internal bool Exception, HostAnchor, Start, End, MatchCase;
     internal bool? Third;
     internal int Types;
-    internal string Pat = "";
+    internal string Pattern = "";
     internal string? Selector;
-    internal (string D, bool Not)[]? Domains;
+    internal (string Domain, bool Not)[]? Domains;
 
     Rule(string raw) => Raw = raw;
 
@@ -37,39 +37,46 @@ public sealed class Rule
         var h = Hiding.Match(line);
         if (h.Success)
         {
+            // Only plain ## and #@# rules are kept: #?#, #$#, #%#, +js() and ##^ need more than CSS.
             if (h.Groups[3].Length > 0 || h.Groups[4].Value.StartsWith("+js(") || h.Groups[4].Value[0] == '^') return null;
             r.Exception = h.Groups[2].Length > 0;
             r.Selector = h.Groups[4].Value;
-            r.Domains = Doms(h.Groups[1].Value, ',');
+            r.Domains = ParseDomains(h.Groups[1].Value, ',');
             return r;
         }
         if (line.StartsWith("@@")) { r.Exception = true; line = line[2..]; }
         // Blocking rules default to every type but the top-level document.
-        int pos = 0, neg = 0, d = line.LastIndexOf('$');
-        if (d >= 0)
+        int pos = 0, neg = 0, dollar = line.LastIndexOf('$');
+        // Options follow the last $, since an earlier one can be part of the address, for example a query.
+        if (dollar >= 0)
         {
-            foreach (var o in line[(d + 1)..].ToLowerInvariant().Split(','))
+            foreach (var option in line[(dollar + 1)..].ToLowerInvariant().Split(','))
             {
-                bool not = o.StartsWith("~");
-                var n = not ? o[1..] : o;
-                if (n == "third-party") r.Third = !not;
-                else if (o == "match-case") r.MatchCase = true;
-                else if (o.StartsWith("domain=")) r.Domains = Doms(o[7..], '|');
-                else if (TypeNames.TryGetValue(n, out var t)) { if (not) neg |= 1 << (int)t; else pos |= 1 << (int)t; }
+                bool not = option.StartsWith("~");
+                var name = not ? option[1..] : option;
+                if (name == "third-party") r.Third = !not;
+                else if (option == "match-case") r.MatchCase = true;
+                else if (option.StartsWith("domain=")) r.Domains = ParseDomains(option[7..], '|');
+                else if (TypeNames.TryGetValue(name, out var t))
+                {
+                    if (not) neg |= 1 << (int)t;
+                    else pos |= 1 << (int)t;
+                }
                 else return null;
             }
-            line = line[..d];
+            line = line[..dollar];
         }
         r.Types = (pos != 0 ? pos : All & ~(1 << (int)ResType.Document)) & ~neg;
         if (line.Length > 1 && line[0] == '/' && line[^1] == '/') return null;
+        // || anchors at any label of the host, for example ||ads.example also matches cdn.ads.example.
         if (line.StartsWith("||")) { r.HostAnchor = true; line = line[2..]; }
         else if (line.StartsWith("|")) { r.Start = true; line = line[1..]; }
         if (line.EndsWith("|")) { r.End = true; line = line[..^1]; }
-        r.Pat = r.MatchCase ? line : line.ToLowerInvariant();
+        r.Pattern = r.MatchCase ? line : line.ToLowerInvariant();
         return r;
     }
 
-    static (string, bool)[]? Doms(string s, char sep) => s.Length == 0 ? null
+    static (string, bool)[]? ParseDomains(string s, char sep) => s.Length == 0 ? null
         : s.ToLowerInvariant().Split(sep).Select(x => x.StartsWith("~") ? (x[1..], true) : (x, false)).ToArray();
 
     /// <summary>The most specific listed domain decides; with none listed for the host, only exclusion-only lists apply.</summary>
@@ -82,14 +89,14 @@ public sealed class Rule
         return best != null ? ok : Domains.All(x => x.Not);
     }
 
-    /// <summary>`lower` is the lowercased url; [hs, he) is the host's span in it.</summary>
-    internal bool Matches(string url, string lower, int hs, int he, bool third, string? page, ResType t)
+    /// <summary>`lower` is the lowercased url; [hostStart, hostEnd) is the host's span in it.</summary>
+    internal bool Matches(string url, string lower, int hostStart, int hostEnd, bool third, string? page, ResType t)
     {
         if ((Types & 1 << (int)t) == 0 || Third != null && Third != third || !DomainOk(page)) return false;
         var u = MatchCase ? url : lower;
         if (HostAnchor)
         {
-            for (int i = hs; i < he; i++) if ((i == hs || u[i - 1] == '.') && Glob(u, 0, i)) return true;
+            for (int i = hostStart; i < hostEnd; i++) if ((i == hostStart || u[i - 1] == '.') && Glob(u, 0, i)) return true;
             return false;
         }
         if (Start) return Glob(u, 0, 0);
@@ -99,9 +106,9 @@ public sealed class Rule
 
     bool Glob(string u, int i, int j)
     {
-        for (; i < Pat.Length; i++)
+        for (; i < Pattern.Length; i++)
         {
-            char c = Pat[i];
+            char c = Pattern[i];
             if (c == '*')
             {
                 for (int k = j; k <= u.Length; k++) if (Glob(u, i + 1, k)) return true;

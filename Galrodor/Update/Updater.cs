@@ -24,19 +24,24 @@ public static class Updater
     public static UpdateManifest Parse(string json) =>
         JsonSerializer.Deserialize<UpdateManifest>(json, Json.Opts) ?? throw new JsonException("empty manifest");
 
+    /// <summary>Compares the manifest's version with current; a manifest with a bad field is Invalid, and why names it.</summary>
     public static UpdateCheck Evaluate(UpdateManifest m, string current, out string why)
     {
-        why = !System.Version.TryParse(m.Version, out var v) ? $"version '{m.Version}' does not parse"
-            : !Uri.TryCreate(m.Url, UriKind.Absolute, out var u) || (u.Scheme != Uri.UriSchemeHttp && u.Scheme != Uri.UriSchemeHttps)
-                ? $"url '{m.Url}' is not an absolute http(s) address"
-            : m.Sha256 is not { Length: 64 } || !m.Sha256.All(Uri.IsHexDigit) ? "sha256 is not 64 hex digits"
-            : "";
+        // Every field is checked first, so a bad address or hash is caught before any download.
+        if (!System.Version.TryParse(m.Version, out var v))
+            why = $"version '{m.Version}' does not parse";
+        else if (!Uri.TryCreate(m.Url, UriKind.Absolute, out var u) || (u.Scheme != Uri.UriSchemeHttp && u.Scheme != Uri.UriSchemeHttps))
+            why = $"url '{m.Url}' is not an absolute http(s) address";
+        else if (m.Sha256 is not { Length: 64 } || !m.Sha256.All(Uri.IsHexDigit))
+            why = "sha256 is not 64 hex digits";
+        else
+            why = "";
         if (why != "") return UpdateCheck.Invalid;
-        return Norm(v) > Norm(System.Version.Parse(current)) ? UpdateCheck.UpdateAvailable : UpdateCheck.UpCurrent;
+        return Normalize(v) > Normalize(System.Version.Parse(current)) ? UpdateCheck.UpdateAvailable : UpdateCheck.UpCurrent;
     }
 
     // 1.2 and 1.2.0.0 are the same version.
-    static Version Norm(Version v) => new(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
+    static Version Normalize(Version v) => new(v.Major, v.Minor, Math.Max(v.Build, 0), Math.Max(v.Revision, 0));
 
     /// <summary>A check is due with none on record, or 24 hours after the last.</summary>
     public static bool Due(DateTime? lastCheck, DateTime now) =>
@@ -45,6 +50,7 @@ public static class Updater
     /// <summary>The file must hash to the manifest's SHA-256 and be signed by <see cref="Publisher"/>.</summary>
     public static bool VerifyInstaller(string path, UpdateManifest m, Func<string, string?> signer, out string reason)
     {
+        // Both must hold: a signed but older installer, for example, fails the hash.
         string hash;
         using (var f = File.OpenRead(path))
         using (var sha = SHA256.Create())
