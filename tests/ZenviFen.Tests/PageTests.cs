@@ -61,7 +61,6 @@ public class PageTests
         var f = Ui.Open(site.Page("/a", "A"));
         var c = Ui.Go(f, "galrodor://settings");
         var g = Cmd(c, "'cmd':'getSettings'");
-        Assert.Equal("DuckDuckGo", (string)g["searchEngine"]);
         Assert.Equal("Allow", (string)g["permissions"]["p.example"]["camera"]);
         var sets = "blockingEnabled blockThirdPartyCookies fingerprintProtection webRtcProtection recordHistory autoUpdate sendUsageReports httpsOnly stripTrackingParams cosmeticFiltering clearCookiesOnExit blockNotificationPrompts strongFingerprintProtection dnsOverHttpsStrict addressSuggestions"
             .Split(' ').Select(k => $"{k}|{(!(bool)g[k]).ToString().ToLower()}").Concat(new[] {

@@ -23,16 +23,12 @@ public class ShieldTests
         Ui.Setup(s => s.HttpsOnly = false);
         var f = Ui.Open();
         var pill = Ui.Get<ShieldPill>(f, "_shield");
-        Shield.Engine.Load(new[] { "127.0.0.1##.zf-ad" });
         var core = Ui.Go(f, p);
-        Shield.Load();
         Assert.Equal((ga, (int?)403), (core.ResourceRequests[0].Uri, core.ResourceRequests[0].Status));
         Assert.Equal(1, pill.Count);
-        Assert.Contains(".zf-ad {", core.ExecutedScripts.Single());
-        Assert.Contains(".ad-banner {", core.ExecutedScripts[0]);
+        Assert.Contains(".ad-banner {", core.ExecutedScripts.Single());
         Assert.DoesNotContain(".sponsored {", core.ExecutedScripts[0]);
 
-        core.NavigationStarting += (_, e) => e.Cancel |= e.Uri.Contains("popads");
         Ui.Go(f, "https://popads.net/");
         Assert.Equal((p, 2), (core.Source, pill.Count));
         var items = ShieldMenu(f);

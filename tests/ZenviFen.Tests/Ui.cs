@@ -66,13 +66,20 @@ static class Ui
     /// <summary>Pumps messages until cond holds; fails after ms.</summary>
     public static void Until(Func<bool> cond, string what = "condition", int ms = 10000)
     {
+        if (!Wait(cond, ms)) throw new TimeoutException("Timed out waiting for " + what);
+    }
+
+    /// <summary>Pumps messages until cond holds or ms pass; whether it held (for Answer callbacks, which must not throw).</summary>
+    public static bool Wait(Func<bool> cond, int ms = 10000)
+    {
         var sw = Stopwatch.StartNew();
         while (!cond())
         {
-            if (sw.ElapsedMilliseconds > ms) throw new TimeoutException("Timed out waiting for " + what);
+            if (sw.ElapsedMilliseconds > ms) return false;
             Application.DoEvents();
             Thread.Sleep(2);
         }
+        return true;
     }
 
     /// <summary>Writes settings.json as the Settings page would; loopback sites are plain http, so tests that load
@@ -141,7 +148,8 @@ static class Ui
 
     /// <summary>
     /// Arms a one-shot answer for the next modal dialog (MessageBox, prompt, picker): once a form
-    /// other than a browser window is open, act runs on it.
+    /// other than a browser window is open, act runs on it. act should not assert: a failure there leaves
+    /// the dialog open; it captures values to assert once the dialog has returned.
     /// </summary>
     public static void Answer(Action<Form> act)
     {

@@ -73,28 +73,38 @@ public class UpdateWindowTests
     {
         Pkg(dir, AutoUpdate.Version);
         File.WriteAllText(Path.Combine(dir, "notes.txt"), "Live notes");
+        var upToDate = $"You are up to date ({AutoUpdate.Version})";
         foreach (var priv in new[] { false, true })
         {
             var f = Ui.Open(isPrivate: priv);
+            AboutInfo i = null;
+            bool enabled = false;
+            string bundled = null, live = null, status = null;
             Ui.Answer(d =>
             {
-                var i = Ui.Get<AboutInfo>(d, "_i");
-                Assert.Equal((AutoUpdate.Version, InstallDetect.ProcessArch), (i.Version, i.Arch));
-                Assert.StartsWith("Chromium ", i.Engine);
+                i = Ui.Get<AboutInfo>(d, "_i");
                 var check = Ui.Get<AboutButton>(d, "_check");
-                Assert.Equal(!priv, check.Enabled);
+                enabled = check.Enabled;
                 if (!priv)
                 {
                     var notes = Ui.Get<TextBox>(d, "_notes");
                     Press(Ui.Get<AboutLink>(d, "_news"));
-                    Assert.Contains("One copy per machine", notes.Text);
-                    Ui.Until(() => notes.Text == "Live notes", "the live notes");
+                    bundled = notes.Text;
+                    Ui.Wait(() => notes.Text == "Live notes");
+                    live = notes.Text;
                     Press(check);
-                    Ui.Until(() => Ui.Get<string>(d, "_status") == $"You are up to date ({AutoUpdate.Version})", "the check");
+                    Ui.Wait(() => Ui.Get<string>(d, "_status") == upToDate);
+                    status = Ui.Get<string>(d, "_status");
                 }
                 d.Close();
             });
             Menu(f, "About ZenviFen");
+            Assert.Equal((AutoUpdate.Version, InstallDetect.ProcessArch), (i.Version, i.Arch));
+            Assert.StartsWith("Chromium ", i.Engine);
+            Assert.Equal(!priv, enabled);
+            if (priv) continue;
+            Assert.Contains("One copy per machine", bundled);
+            Assert.Equal(("Live notes", upToDate), (live, status));
         }
     });
 
