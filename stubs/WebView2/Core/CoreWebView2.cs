@@ -46,14 +46,12 @@ public class CoreWebView2
     public event EventHandler<CoreWebView2WebResourceRequestedEventArgs> WebResourceRequested;
     public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
     public event EventHandler<CoreWebView2PermissionRequestedEventArgs> PermissionRequested;
-    public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested;
+    public event EventHandler<CoreWebView2NewWindowRequestedEventArgs> NewWindowRequested { add { } remove { } }   // never raised: no page opens a window
 
     // ---- what the tests read
     /// <summary>From Navigate (or a history move) until that load's NavigationCompleted.</summary>
     internal bool IsLoading { get; private set; }
     internal readonly List<string> PostedMessages = new(), ExecutedScripts = new(), DocumentCreatedScripts = new();
-    /// <summary>The headers sent with the last top-level HTTP request, the Cookie header included.</summary>
-    internal Dictionary<string, string> LastRequestHeaders { get; private set; }
     /// <summary>Every WebResourceRequested raised, with the status of the response the host set (null: none).</summary>
     internal readonly List<(string Uri, CoreWebView2WebResourceContext Context, int? Status)> ResourceRequests = new();
 
@@ -66,14 +64,6 @@ public class CoreWebView2
     {
         var e = new CoreWebView2PermissionRequestedEventArgs(Source, kind, userInitiated);
         Fire(PermissionRequested, e);
-        return e;
-    }
-
-    /// <summary>The current page opens a pop-up (window.open).</summary>
-    internal CoreWebView2NewWindowRequestedEventArgs OpenPopup(string uri)
-    {
-        var e = new CoreWebView2NewWindowRequestedEventArgs(uri);
-        Fire(NewWindowRequested, e);
         return e;
     }
 
@@ -167,9 +157,8 @@ public class CoreWebView2
         var sent = new Dictionary<string, string>(headers.All, StringComparer.OrdinalIgnoreCase);
         var cookie = string.Join("; ", Profile.CookiesFor(u).Select(c => c.Name + "=" + c.Value));
         if (cookie.Length > 0) sent["Cookie"] = cookie;
-        var req = new HttpRequestMessage(HttpMethod.Get, u);
+        var req = new HttpRequestMessage(HttpMethod.Get, u.GetLeftPart(UriPartial.Query));   // a browser never sends the #fragment
         foreach (var h in sent) req.Headers.TryAddWithoutValidation(h.Key, h.Value);
-        LastRequestHeaders = sent;
         var r = await Profile.Http.SendAsync(req, ct);
         if (r.Headers.TryGetValues("Set-Cookie", out var set)) foreach (var s in set) Profile.SetCookie(u, s);
         return r;

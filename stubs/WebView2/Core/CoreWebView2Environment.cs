@@ -6,12 +6,10 @@ using System.Text.Json.Nodes;
 
 namespace Microsoft.Web.WebView2.Core;
 
-/// <summary>Keeps the folders and options it was created with; one profile per name and private flag.</summary>
+/// <summary>One profile per name and private flag.</summary>
 public class CoreWebView2Environment
 {
     readonly Dictionary<(string, bool), CoreWebView2Profile> _profiles = new();
-    internal string BrowserExecutableFolder, UserDataFolder;
-    internal CoreWebView2EnvironmentOptions Options;
 
     CoreWebView2Environment() { }
 
@@ -19,12 +17,12 @@ public class CoreWebView2Environment
 
     public static Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null,
         CoreWebView2EnvironmentOptions options = null) =>
-        Task.FromResult(new CoreWebView2Environment { BrowserExecutableFolder = browserExecutableFolder, UserDataFolder = userDataFolder, Options = options });
+        Task.FromResult(new CoreWebView2Environment());
 
     public CoreWebView2ControllerOptions CreateCoreWebView2ControllerOptions() => new();
 
     public CoreWebView2WebResourceResponse CreateWebResourceResponse(Stream Content, int StatusCode, string ReasonPhrase, string Headers) =>
-        new() { Content = Content, StatusCode = StatusCode, ReasonPhrase = ReasonPhrase, HeadersText = Headers };
+        new() { StatusCode = StatusCode };
 
     internal CoreWebView2Profile Profile(CoreWebView2ControllerOptions o)
     {

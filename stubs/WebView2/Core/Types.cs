@@ -30,7 +30,6 @@ public class CoreWebView2HttpRequestHeaders
 {
     internal readonly Dictionary<string, string> All = new(StringComparer.OrdinalIgnoreCase);
     public void SetHeader(string name, string value) => All[name] = value;
-    public string GetHeader(string name) => All.TryGetValue(name, out var v) ? v : null;
 }
 
 public class CoreWebView2Deferral
@@ -71,11 +70,7 @@ public class CoreWebView2WebResourceRequest
 public class CoreWebView2WebResourceResponse
 {
     internal CoreWebView2WebResourceResponse() { }
-    public Stream Content { get; set; }
     public int StatusCode { get; set; }
-    public string ReasonPhrase { get; set; }
-    /// <summary>The headers text given to CreateWebResourceResponse.</summary>
-    internal string HeadersText;
 }
 
 public class CoreWebView2WebResourceRequestedEventArgs
@@ -111,12 +106,9 @@ public class CoreWebView2PermissionRequestedEventArgs
 public class CoreWebView2NewWindowRequestedEventArgs
 {
     CoreWebView2Deferral _def;
-    internal CoreWebView2NewWindowRequestedEventArgs(string uri) => Uri = uri;
     public string Uri { get; }
     public bool Handled { get; set; }
     public CoreWebView2Deferral GetDeferral() => _def ??= new();
-    /// <summary>Completes when the handler's deferral does (at once when it took none).</summary>
-    internal Task Done => _def?.Done ?? Task.CompletedTask;
 }
 
 public enum CoreWebView2WebResourceContext

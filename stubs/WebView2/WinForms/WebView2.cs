@@ -19,12 +19,11 @@ public class WebView2 : Control
     public void GoForward() => CoreWebView2?.GoForward();
     public void Reload() => CoreWebView2?.Reload();
 
-    /// <summary>Creates the CoreWebView2 once, on the calling (UI) thread, whose context then carries all its events.</summary>
+    /// <summary>Creates the CoreWebView2 on the calling (UI) thread, whose context then carries all its events.</summary>
     public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null, CoreWebView2ControllerOptions controllerOptions = null)
     {
-        if (CoreWebView2 != null) return;
         environment ??= await CoreWebView2Environment.CreateAsync();
-        CoreWebView2 = new CoreWebView2(environment, controllerOptions, SynchronizationContext.Current ?? new WindowsFormsSynchronizationContext());
+        CoreWebView2 = new CoreWebView2(environment, controllerOptions, SynchronizationContext.Current);
         CoreWebView2.SourceChanged += (_, _) => Invalidate();
         CoreWebView2.DocumentTitleChanged += (_, _) => Invalidate();
     }
