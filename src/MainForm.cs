@@ -825,6 +825,7 @@ public class MainForm : Form, IThemed
         // The tab at the same index is selected next, or the new last tab when the rightmost one
         // was closed. For example, closing index 2 of 3 selects index 1.
         Select(_tabs[Math.Min(i, _tabs.Count - 1)]);
+        _cur.View.Focus();
     }
 
     async Task ReopenClosed()

@@ -64,6 +64,7 @@ public class WindowTests
         Mouse(t[0], "OnMouseUp", MouseButtons.Middle);
         Key(f, Keys.Control | Keys.W);
         Assert.Equal(new[] { t[2] }, Ui.Tabs(f).Cast<object>());
+        Assert.Same(Ui.View(t[2]), f.ActiveControl);
         Key(f, Keys.Control | Keys.Shift | Keys.T);
         Ui.Until(() => Ui.Tabs(f).Count == 2 && !Ui.Loading(Ui.Core(f)), "the reopened tab");
         Assert.Equal(a, Ui.Core(f).Source);
