@@ -15,8 +15,8 @@ internal sealed partial class AboutDialog
     {
         // Logical design size 580x612, scaled to pixels for the current DPI.
         ClientSize = new Size(S(580), S(612));
-        // All three get bold first; the link is then set to regular on the next line.
-        foreach (var c in new Control[] { _check, _close, _news })
+        // The two buttons are bold; the link is regular.
+        foreach (var c in new Control[] { _check, _close })
             c.Font = new Font(Theme.UiFont, 13.5f * K, FontStyle.Bold, GraphicsUnit.Pixel);
         _news.Font = new Font(Theme.UiFont, 13.5f * K, FontStyle.Regular, GraphicsUnit.Pixel);
         _check.Bounds = new Rectangle(S(32), S(500), S(188), S(40));

@@ -17,8 +17,8 @@ static class AutoUpdate
 
     static string TelemetryPath => Path.Combine(Shield.DataDir, "telemetry.json");
     /// <summary>
-    /// One lock guards both telemetry load and save, but SetConsent and Count take it separately
-    /// for load and save, so two callers can still overwrite each other's counts.
+    /// One lock guards telemetry load and save; SetConsent and Count hold it from load to save,
+    /// so two callers can't overwrite each other's counts.
     /// </summary>
     static readonly object _tlock = new();
 
@@ -49,9 +49,12 @@ static class AutoUpdate
 
     public static void SetConsent(bool on)
     {
-        var t = Telemetry();
-        t.SetConsent(on);
-        SaveTelemetry(t);
+        lock (_tlock)
+        {
+            var t = Telemetry();
+            t.SetConsent(on);
+            SaveTelemetry(t);
+        }
     }
 
     /// <summary>Product event for the next check-in — only with consent.</summary>
@@ -59,11 +62,14 @@ static class AutoUpdate
     {
         try
         {
-            var t = Telemetry();
-            // Nothing is recorded without consent, so counts never pile up before the user agrees.
-            if (!t.Consent) return;
-            t.Count(kind);
-            SaveTelemetry(t);
+            lock (_tlock)
+            {
+                var t = Telemetry();
+                // Nothing is recorded without consent, so counts never pile up before the user agrees.
+                if (!t.Consent) return;
+                t.Count(kind);
+                SaveTelemetry(t);
+            }
         }
         catch { }
     }
@@ -77,15 +83,24 @@ static class AutoUpdate
         // report it always goes.
         if (t.LastReport is { } last
             && DateTime.UtcNow - last < TimeSpan.FromHours(20)) return;
+        var sent = new Dictionary<string, int>(t.Counts);
         try
         {
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
             http.DefaultRequestHeaders.UserAgent.ParseAdd("ZenviFen/" + Version);
             // State is saved only when the server accepts the report, so a failed send is retried
-            // at the next startup check.
+            // at the next startup check. The saved state is read again, so consent changes and
+            // counts made while the report was in flight are kept; only the sent counts go.
             if (await UpdateClient.ReportAsync(http, "https://updates.vendor.example", t,
                     "browser", Version, "stable"))
-                SaveTelemetry(t);
+                lock (_tlock)
+                {
+                    var now = Telemetry();
+                    foreach (var k in sent.Keys)
+                        if ((now.Counts[k] = now.Counts.GetValueOrDefault(k) - sent[k]) <= 0) now.Counts.Remove(k);
+                    now.LastReport = t.LastReport;
+                    SaveTelemetry(now);
+                }
         }
         catch { }
     }

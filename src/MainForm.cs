@@ -30,6 +30,7 @@ public class MainForm : Form, IThemed
     string SettingsFile => Path.Combine(Shield.DataDir, "settings.json");
     string SessionFile => Path.Combine(Shield.DataDir, "session.json");
     System.Windows.Forms.Timer _saveTimer = new() { Interval = 15000 };
+    readonly ToolTip _bmTip = new();
 
     Color Bg => _pal.Frame;
     Color Bar => _pal.Bar;
@@ -96,6 +97,7 @@ public class MainForm : Form, IThemed
         HandleCreated += (_, _) => WinTheme.ApplyTitleBar(this, _pal);
         ApplyTheme();
         _saveTimer.Tick += (_, _) => { SaveSession(false); SaveAll(); };
+        FormClosed += (_, _) => { _saveTimer.Dispose(); _bmTip.Dispose(); };
     }
 
     string Brand => IsPrivate ? "ZenviFen — Private" : "ZenviFen";
@@ -458,7 +460,7 @@ public class MainForm : Form, IThemed
     if (navigator.getBattery) navigator.getBattery = undefined;
     // per-session canvas noise so canvas hashes don't follow you across sites
     const seed = (Math.random() * 255) | 0;
-    const noise = (ctx, w, h) => { try { const d = ctx.getImageData(0, 0, Math.min(w, 16), Math.min(h, 16)); for (let i = 0; i < d.data.length; i += 97) d.data[i] ^= (seed & 1); ctx.putImageData(d, 0, 0); } catch (e) {} };
+    const noise = (ctx, w, h) => { try { const d = ctx.getImageData(0, 0, Math.min(w, 16), Math.min(h, 16)); for (let i = 0; i < d.data.length; i += 97) d.data[i] ^= 1 + (seed & 1); ctx.putImageData(d, 0, 0); } catch (e) {} };
     const toDataURL = HTMLCanvasElement.prototype.toDataURL;
     HTMLCanvasElement.prototype.toDataURL = function (...a) { const c = this.getContext('2d'); if (c && this.width && this.height) noise(c, this.width, this.height); return toDataURL.apply(this, a); };
     const toBlob = HTMLCanvasElement.prototype.toBlob;
@@ -865,8 +867,9 @@ public class MainForm : Form, IThemed
     void RenderBookmarks()
     {
         _bookmarkBar.SuspendLayout();
-        // The old buttons are disposed, not just removed, so their fonts and tooltips do not pile
-        // up with every re-render.
+        // The old buttons are disposed, not just removed, and their tooltips dropped, so their
+        // fonts and tooltips do not pile up with every re-render.
+        _bmTip.RemoveAll();
         foreach (var c in _bookmarkBar.Controls.Cast<Control>().ToList()) c.Dispose();
         _bookmarkBar.Controls.Clear();
         foreach (var node in _bm.Bar.Children)
@@ -880,8 +883,7 @@ public class MainForm : Form, IThemed
             else
             {
                 b.Click += (_, _) => Navigate(node.Url);
-                // A new ToolTip is created for each button on every render.
-                new ToolTip().SetToolTip(b, node.Url);
+                _bmTip.SetToolTip(b, node.Url);
             }
             b.MouseUp += async (_, e) =>
             {

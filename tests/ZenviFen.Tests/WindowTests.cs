@@ -95,6 +95,7 @@ public class WindowTests
         Key(f, Keys.Control | Keys.Tab);
         f.Close();
         Assert.Equal(0, Json.Load<SessionState>(Saved("session.json")).Active);
+        Assert.False(timer.Enabled);
     });
 
     [Fact]
