@@ -6,7 +6,7 @@ internal sealed partial class AboutDialog
 {
     public AboutDialog(AboutInfo info, Palette pal)
     {
-        _i = info;
+        _info = info;
         // A light palette is swapped for a dark one with the same accent, since the surface is
         // always black.
         _pal = pal.IsDark ? pal : Palette.Dark(pal.Accent);

@@ -14,7 +14,7 @@ internal sealed partial class AboutDialog
     private void DoLayoutNow()
     {
         // Logical design size 580x612, scaled to pixels for the current DPI.
-        ClientSize = new Size(S(580), S(612));
+        ClientSize = new Size(S(W), S(H));
         // The two buttons are bold; the link is regular.
         foreach (var c in new Control[] { _check, _close })
             c.Font = new Font(Theme.UiFont, 13.5f * K, FontStyle.Bold, GraphicsUnit.Pixel);
@@ -31,11 +31,11 @@ internal sealed partial class AboutDialog
     private async Task CheckAsync()
     {
         // A second click while a check runs is ignored.
-        if (_busy || _i.CheckForUpdates is null) return;
+        if (_busy || _info.CheckForUpdates is null) return;
         _busy = true; _check.Enabled = false; _check.Text = "Checking…"; _status = "Asking updates.galrodor.net…"; Redraw();
         // A null result from the callback means no update; only a completed check updates the
         // last-check time.
-        try { _status = await _i.CheckForUpdates(this) ?? "No update right now."; _i.LastCheckUtc = DateTime.UtcNow; }
+        try { _status = await _info.CheckForUpdates(this) ?? "No update right now."; _info.LastCheckUtc = DateTime.UtcNow; }
         catch (Exception ex) { _status = "Update check failed: " + ex.Message; }
         // The dialog may have closed while awaiting; controls must not be touched then.
         if (IsDisposed) return;
@@ -50,7 +50,7 @@ internal sealed partial class AboutDialog
         // A second call flips back to the manifesto.
         if (_showNotes) { _showNotes = false; _notes.Visible = false; _news.Text = "What's new"; Redraw(); return; }
         _showNotes = true; _news.Text = "← Back";
-        _notesTitle = "What's new in " + _i.Version;
+        _notesTitle = "What's new in " + _info.Version;
         // TextBox needs CRLF to break lines, so bare newlines are converted.
         _notes.Text = ("• One copy per machine: setup.exe and the MSI now recognise each other and "
             + "upgrade the existing install in place — no second copy, no second Apps entry.\n"
@@ -62,10 +62,10 @@ internal sealed partial class AboutDialog
             .Replace("\n", "\r\n");
         _notes.Visible = true;
         Redraw();
-        if (_i.WhatsNew is null) return;
+        if (_info.WhatsNew is null) return;
         try
         {
-            var live = await _i.WhatsNew();
+            var live = await _info.WhatsNew();
             // Live notes are dropped if the dialog closed or the user went back while waiting.
             if (IsDisposed || !_showNotes || live is null) return;
             _notesTitle = live.Title;

@@ -25,7 +25,7 @@ internal sealed partial class AboutDialog
             // jumping it.
             Step(0.033f);
             // Only the starfield band is repainted; the footer and buttons are left alone.
-            Invalidate(new Rectangle(0, 0, ClientSize.Width, S(482)));
+            Invalidate(new Rectangle(0, 0, ClientSize.Width, S(FieldH)));
         };
         // run the sim only while actually visible
         VisibleChanged += (_, _) => SyncTimer();
@@ -86,8 +86,8 @@ internal sealed partial class AboutDialog
     {
         // k is half the larger side, so a star at X = 1, Z = 1 lands k/2 from the vanishing point.
         float cx = ClientSize.Width / 2f,
-            cy = S(482) * 0.42f,             // vanishing point above center
-            k = Math.Max(ClientSize.Width, S(482)) * 0.5f;
+            cy = S(FieldH) * 0.42f,             // vanishing point above center
+            k = Math.Max(ClientSize.Width, S(FieldH)) * 0.5f;
         g.SmoothingMode = SmoothingMode.AntiAlias;
         using var pen = new Pen(Color.White, 1f) { StartCap = LineCap.Round, EndCap = LineCap.Round };
         for (int i = 0; i < _stars.Length; i++)
@@ -98,7 +98,7 @@ internal sealed partial class AboutDialog
             float sx = cx + s.X / z * k * 0.5f, sy = cy + s.Y / z * k * 0.5f;
             // recycle ones that flew off screen,
             // but frozen stars (reduced motion) stay where they were seeded
-            if (sx < -20 || sx > ClientSize.Width + 20 || sy < -20 || sy > S(482) + 20)
+            if (sx < -20 || sx > ClientSize.Width + 20 || sy < -20 || sy > S(FieldH) + 20)
             { if (!_reducedMotion) _stars[i] = NewStar(anyDepth: false); continue; }
             float hx = cx + s.X / tz * k * 0.5f, hy = cy + s.Y / tz * k * 0.5f;
             // At Z = 0.5, f = 0.5 gives alpha 162 and width 1.1 scaled by DPI; far stars keep a
@@ -158,8 +158,8 @@ internal sealed partial class AboutDialog
         var accentL = Mix(p.Accent, Color.White, .25);
 
         // Header veil behind the mascot and the title.
-        using (var hv = new LinearGradientBrush(new RectangleF(0, 0, S(580), S(204)), Color.FromArgb(150, paneA), Color.FromArgb(70, paneA), 0f))
-            g.FillRectangle(hv, 0, 0, S(580), S(204));
+        using (var hv = new LinearGradientBrush(new RectangleF(0, 0, S(W), S(204)), Color.FromArgb(150, paneA), Color.FromArgb(70, paneA), 0f))
+            g.FillRectangle(hv, 0, 0, S(W), S(204));
 
         // Glow behind the mascot.
         using (var path = new GraphicsPath())
@@ -171,7 +171,7 @@ internal sealed partial class AboutDialog
         }
         // Manifesto column.
         using (var cv = new SolidBrush(Color.FromArgb(_showNotes ? 215 : 190, paneA)))
-            g.FillRectangle(cv, 0, S(203), S(580), S(279));
+            g.FillRectangle(cv, 0, S(203), S(W), S(279));
 
         // The mascot medallion.
         var m = new RectangleF(S(34), S(46), S(100), S(100));
@@ -188,9 +188,9 @@ internal sealed partial class AboutDialog
 
         int x0 = S(166);
         // Name + tagline, gradient accent on the tagline.
-        using (var dn = F(30, FontStyle.Bold, AboutDialog.Display)) using (var w = new SolidBrush(Color.White))
+        using (var dn = F(30, FontStyle.Bold, Display)) using (var w = new SolidBrush(Color.White))
             g.DrawString("ZenviFen", dn, w, x0 - S(3), S(44));
-        using (var tg = F(19, FontStyle.Bold, AboutDialog.Display))
+        using (var tg = F(19, FontStyle.Bold, Display))
         using (var gb = new LinearGradientBrush(new RectangleF(x0, S(88), S(260), S(28)), accentL, Theme.Amber, 0f))
             g.DrawString("Private. Fast. Badass.", tg, gb, x0 - S(2), S(88));
 
@@ -198,7 +198,7 @@ internal sealed partial class AboutDialog
         float cxp = x0;
         // A null private-window label, or an empty engine or arch, is skipped and takes no chip
         // space.
-        foreach (var (txt, strong) in new (string t, bool s)[] { ("v" + _i.Version, true), (_i.Engine, false), (_i.Arch, false), (p.IsPrivate ? "Private window" : null, false) })
+        foreach (var (txt, strong) in new (string t, bool s)[] { ("v" + _info.Version, true), (_info.Engine, false), (_info.Arch, false), (p.IsPrivate ? "Private window" : null, false) })
         {
             if (string.IsNullOrEmpty(txt)) continue;
             using var f = F(12, strong ? FontStyle.Bold : FontStyle.Regular);
@@ -220,24 +220,24 @@ internal sealed partial class AboutDialog
         }
 
         // Accent hairline under the header.
-        using (var hl = new LinearGradientBrush(new RectangleF(0, S(200), S(580), S(3)), accentL, Theme.Amber, 0f))
-            g.FillRectangle(hl, 0, S(200), S(580), S(3));
+        using (var hl = new LinearGradientBrush(new RectangleF(0, S(200), S(W), S(3)), accentL, Theme.Amber, 0f))
+            g.FillRectangle(hl, 0, S(200), S(W), S(3));
 
         using var fgB = new SolidBrush(p.Fg);
         using var mutB = new SolidBrush(p.Muted);
         if (!_showNotes)
         {
-            using (var h = F(17, FontStyle.Bold, AboutDialog.Display)) g.DrawString("This is badass.", h, fgB, S(30), S(222));
+            using (var h = F(17, FontStyle.Bold, Display)) g.DrawString("This is badass.", h, fgB, S(30), S(222));
             using (var hsub = F(13.5f))
                 g.DrawString("It blocks the junk, scrambles your fingerprint and keeps its mouth shut.", hsub, mutB, new RectangleF(S(32), S(248), S(516), S(22)));
             // Value-prop bullets.
             var bullets = new (Glyph icon, string h, string s)[]
             {
-                (Glyph.Lock, "Zero telemetry", _i.ReportsOn
+                (Glyph.Lock, "Zero telemetry", _info.ReportsOn
                     ? "No analytics or ad IDs. You opted in to anonymous crash counts; turn them off in Settings."
                     : "No analytics, no install IDs, nothing phones home. Anonymous reports are opt-in and off."),
-                (Glyph.Shield, "No tracking", (_i.Rules > 0
-                    ? $"Galrodor Shield runs {_i.Rules:N0} rules (EasyList + EasyPrivacy)" : "Galrodor Shield blocks trackers and ads")
+                (Glyph.Shield, "No tracking", (_info.Rules > 0
+                    ? $"Galrodor Shield runs {_info.Rules:N0} rules (EasyList + EasyPrivacy)" : "Galrodor Shield blocks trackers and ads")
                     + ", strips tracking params and sends Global Privacy Control."),
                 (Glyph.Search, "No fingerprinting, no leaks", "Canvas, audio and WebGL noise, HTTPS-Only, WebRTC leak protection and optional secure DNS.")
             };
@@ -255,7 +255,7 @@ internal sealed partial class AboutDialog
         }
         else
         {
-            using (var h = F(17, FontStyle.Bold, AboutDialog.Display)) g.DrawString(_notesTitle ?? "What's new", h, fgB, S(30), S(222));
+            using (var h = F(17, FontStyle.Bold, Display)) g.DrawString(_notesTitle ?? "What's new", h, fgB, S(30), S(222));
             var nr = new RectangleF(S(32), S(250), S(516), S(212));
             // Only the frame is painted here; the notes TextBox sits inside it.
             using (var path = Theme.Round(nr, S(12)))
@@ -263,8 +263,8 @@ internal sealed partial class AboutDialog
         }
 
         // Footer: status + credits + the no-telemetry line.
-        using (var bar = new SolidBrush(p.Bar)) g.FillRectangle(bar, 0, S(482), S(580), S(130) + 2);
-        using (var pn = new Pen(p.Border, 1)) g.DrawLine(pn, 0, S(482), S(580), S(482));
+        using (var bar = new SolidBrush(p.Bar)) g.FillRectangle(bar, 0, S(FieldH), S(W), S(130) + 2);
+        using (var pn = new Pen(p.Border, 1)) g.DrawLine(pn, 0, S(FieldH), S(W), S(FieldH));
         using (var f = F(12))
             g.DrawString(_status ?? "", f, mutB, new RectangleF(S(32), S(550), S(516), S(20)));
         using (var f11 = F(11.5f))

@@ -9,7 +9,7 @@ internal sealed partial class AboutDialog : Form, IThemed
     /// </summary>
     private const double HairFps = 24;
 
-    private readonly AboutInfo _i;
+    private readonly AboutInfo _info;
     private readonly Palette _pal;
     private readonly AboutButton _check, _close;
     private readonly AboutLink _news;

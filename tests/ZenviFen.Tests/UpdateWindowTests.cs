@@ -82,7 +82,7 @@ public class UpdateWindowTests
             string bundled = null, live = null, status = null;
             Ui.Answer(d =>
             {
-                i = Ui.Get<AboutInfo>(d, "_i");
+                i = Ui.Get<AboutInfo>(d, "_info");
                 var check = Ui.Get<AboutButton>(d, "_check");
                 enabled = check.Enabled;
                 if (!priv)
