@@ -310,14 +310,14 @@ static class AutoUpdate
         var exe = Path.Combine(AppContext.BaseDirectory, "ZenviFen.exe");
         // 0, 3010 and 1641 are the success codes, including reboot-required; any other exit leaves
         // the browser closed.
-        var relaunch_ps = relaunch
+        var relaunchScript = relaunch
             ? $"if ($p.ExitCode -in 0,3010,1641) {{ Start-Process -FilePath {Ps(exe)} }}; "
             : "";
         // If the elevation prompt is declined, Start-Process throws and the script exits with 1.
         var script =
             $"Wait-Process -Id {Environment.ProcessId} -Timeout 60 -ErrorAction SilentlyContinue; " +
             $"try {{ $p = Start-Process -FilePath {Ps(bin)} -ArgumentList {Ps(args)} -Verb RunAs -PassThru -Wait }} catch {{ exit 1 }}; " +
-            relaunch_ps +
+            relaunchScript +
             "exit $p.ExitCode";
 
         var psi = new ProcessStartInfo("powershell.exe")

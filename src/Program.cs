@@ -15,11 +15,10 @@ internal static class Program {
         string? start = args.FirstOrDefault(a => !a.StartsWith("-"));
         bool isPrivate = args.Any(a => a is "--private" or "-private" or "--incognito");
         Ctx = new ApplicationContext();
-        var ctx = Ctx;
         var win = new MainForm(start, isPrivate);
-        Track(win, ctx);
+        Track(win, Ctx);
         win.Show();
-        Application.Run(ctx);
+        Application.Run(Ctx);
     }
     /// <summary>
     /// Each window reports its own close; the message loop ends only once no MainForm remains open,
