@@ -316,22 +316,18 @@ public class MainForm : Form, IThemed
         await InitMainAsync();
     }
 
-    /// <summary>
-    /// The parameter named _set shadows the field on purpose, because this static method only sees
-    /// the settings it is given.
-    /// </summary>
-    static Task<CoreWebView2Environment> CreateEnv(Settings _set)
+    static Task<CoreWebView2Environment> CreateEnv(Settings settings)
     {
         var opts = new CoreWebView2EnvironmentOptions
         {
-            AdditionalBrowserArguments = BrowserArgs.Build(_set),
+            AdditionalBrowserArguments = BrowserArgs.Build(settings),
             AreBrowserExtensionsEnabled = true,
             EnableTrackingPrevention = true
         };
         var profileDir = Path.Combine(Shield.DataDir, "profile");
         // A failure while preparing the profile folder is ignored, and the environment is still
         // created.
-        try { BrowserArgs.PrepareProfile(profileDir, _set); } catch { }
+        try { BrowserArgs.PrepareProfile(profileDir, settings); } catch { }
         // A null browser folder means the installed WebView2 runtime is used. The profile folder
         // is the user-data folder that every window shares.
         return CoreWebView2Environment.CreateAsync(null, profileDir, opts);
@@ -716,9 +712,9 @@ public class MainForm : Form, IThemed
         if (!IsPrivate)
             m.Items.Add("Check for updates", null, async (_, _) =>
             {
-                var none = await AutoUpdate.CheckAsync(_set, this, interactive: true);
+                var status = await AutoUpdate.CheckAsync(_set, this, interactive: true);
                 // A non-null result is a message to show, for example that no update is available.
-                if (none != null) MessageBox.Show(this, none, "Updates");
+                if (status != null) MessageBox.Show(this, status, "Updates");
             });
         m.Items.Add("About ZenviFen", null, (_, _) => ShowAbout());
         m.Show(anchor, new Point(0, anchor.Height));
@@ -1021,7 +1017,7 @@ public class MainForm : Form, IThemed
         else if (e.Control && e.Shift && e.KeyCode == Keys.T) await ReopenClosed();
         else if (e.Control && e.Shift && e.KeyCode == Keys.O) await OpenPage("bookmarks");
         else if (e.Control && e.KeyCode == Keys.H) await OpenPage("history");
-        else if (e.Control && e.KeyCode == (Keys)188) await OpenPage("settings");   // Ctrl+,
+        else if (e.Control && e.KeyCode == Keys.Oemcomma) await OpenPage("settings");   // Ctrl+,
         else if (e.Control && e.KeyCode == Keys.T) await NewTab(NewTabUrl);
         else if (e.Control && e.KeyCode == Keys.W && _cur != null) CloseTab(_cur);
         else if (e.Control && e.KeyCode == Keys.L) { _address.Focus(); _address.SelectAll(); }
@@ -1069,7 +1065,7 @@ public class MainForm : Form, IThemed
         var v = m[k];
         // String values are returned unquoted. Any other JSON value comes back as its JSON text,
         // and a missing key returns null.
-        return v?.GetValueKind() == System.Text.Json.JsonValueKind.String ? m[k].GetValue<string>() : m[k]?.ToJsonString();
+        return v?.GetValueKind() == System.Text.Json.JsonValueKind.String ? v.GetValue<string>() : v?.ToJsonString();
     }
 
     async Task<object> HandlePageCmd(System.Text.Json.Nodes.JsonNode m)
@@ -1082,8 +1078,8 @@ public class MainForm : Form, IThemed
                     var exts = new List<object>();
                     try
                     {
-                        foreach (var ex in await Profile.GetBrowserExtensionsAsync())
-                            exts.Add(new { id = ex.Id, name = ex.Name, enabled = ex.IsEnabled });
+                        foreach (var ext in await Profile.GetBrowserExtensionsAsync())
+                            exts.Add(new { id = ext.Id, name = ext.Name, enabled = ext.IsEnabled });
                     }
                     catch { }
                     return new
@@ -1152,7 +1148,7 @@ public class MainForm : Form, IThemed
                         // "a.com, a.com" becomes ["a.com"].
                         _set.KeepCookiesFor = m["value"].GetValue<string>()
                             .Split(new[] { ',', ' ', '\n' }, StringSplitOptions.RemoveEmptyEntries)
-                            .Select(Galrodor.Core.Allowlist.Key).Where(x => x.Length > 0).Distinct().ToList();
+                            .Select(Allowlist.Key).Where(x => x.Length > 0).Distinct().ToList();
                         break;
                     // The default-block list is rebuilt at once, so the change applies to the next
                     // prompt.
@@ -1402,19 +1398,19 @@ public class MainForm : Form, IThemed
 
     class DarkColors : ProfessionalColorTable
     {
-        readonly Palette it;
-        public DarkColors(Palette p) => it = p;
-        public override Color ToolStripDropDownBackground => it.Bar;
-        public override Color MenuItemSelected => it.Hover;
-        public override Color MenuItemSelectedGradientBegin => it.Hover;
-        public override Color MenuItemSelectedGradientEnd => it.Hover;
-        public override Color MenuItemBorder => it.Hover;
-        public override Color MenuBorder => it.Border;
-        public override Color SeparatorDark => it.Border;
-        public override Color SeparatorLight => it.Bar;
-        public override Color ImageMarginGradientBegin => it.Bar;
-        public override Color ImageMarginGradientMiddle => it.Bar;
-        public override Color ImageMarginGradientEnd => it.Bar;
+        readonly Palette _pal;
+        public DarkColors(Palette p) => _pal = p;
+        public override Color ToolStripDropDownBackground => _pal.Bar;
+        public override Color MenuItemSelected => _pal.Hover;
+        public override Color MenuItemSelectedGradientBegin => _pal.Hover;
+        public override Color MenuItemSelectedGradientEnd => _pal.Hover;
+        public override Color MenuItemBorder => _pal.Hover;
+        public override Color MenuBorder => _pal.Border;
+        public override Color SeparatorDark => _pal.Border;
+        public override Color SeparatorLight => _pal.Bar;
+        public override Color ImageMarginGradientBegin => _pal.Bar;
+        public override Color ImageMarginGradientMiddle => _pal.Bar;
+        public override Color ImageMarginGradientEnd => _pal.Bar;
     }
 
     // ============================================================================
@@ -1487,7 +1483,7 @@ public class MainForm : Form, IThemed
         return true;
     }
 
-    void OnNavigationFailed(Tab t, Microsoft.Web.WebView2.Core.CoreWebView2NavigationCompletedEventArgs e)
+    void OnNavigationFailed(Tab t, CoreWebView2NavigationCompletedEventArgs e)
     {
         // A successful load resets the upgrade state for the next navigation.
         if (e.IsSuccess) { t.UpgradeHops = 0; t.UpgradedFrom = null; return; }
