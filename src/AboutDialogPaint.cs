@@ -35,7 +35,7 @@ internal sealed partial class AboutDialog
         // disposed.
         FormClosed += (_, _) => { _tick.Stop(); _tick.Dispose(); _layer?.Dispose(); };
     }
-    [DllImport("user32.dll")] private static extern bool SystemParametersInfo(uint a, uint b, ref bool v, uint c);
+    [DllImport("user32.dll")] private static extern bool SystemParametersInfo(uint action, uint param, ref bool value, uint flags);
     private static bool AnimationsEnabled()
     {
         // 0x1042 is read into the flag; a failed call or missing entry point counts as animations
